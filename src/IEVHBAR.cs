@@ -271,6 +271,24 @@ namespace IEVHBAR
 
         #region IObjectWithSite Members
 
+        public virtual void SetSite(object pUnkSite)
+        {
+            // SetSite(null), the browser's last call, lets go of the site and the browser.
+            BandObjectSite = pUnkSite as IInputObjectSite;
+            Explorer = null;
+            if (BandObjectSite != null)
+            {
+                // The browser is the site's service SID_SWebBrowserApp, asked for as IID_IWebBrowserApp.
+                Guid guid = new Guid("0002DF05-0000-0000-C000-000000000046");
+                object browser;
+                ((IServiceProvider)BandObjectSite).QueryService(ref guid, ref guid, out browser);
+                // Internet Explorer hands a COM object, which is wrapped as WebBrowserClass.
+                Explorer = browser as SHDocVw.WebBrowserClass ??
+                    (SHDocVw.WebBrowserClass)Marshal.CreateWrapperOfType(browser, typeof(SHDocVw.WebBrowserClass));
+                OnExplorerAttached(EventArgs.Empty);
+            }
+        }
+
         public virtual void GetSite(ref Guid riid, out object ppvSite)
         {
             ppvSite = BandObjectSite;
@@ -348,23 +366,20 @@ namespace IEVHBAR
                 ExplorerAttached(this, ea);
         }
 
-        protected override void OnGotFocus(EventArgs e)
+        protected override void OnEnter(EventArgs e)
         {
-            base.OnGotFocus(e);
+            base.OnEnter(e);
 
             // Tells the site the band gained focus so the host routes keyboard input here.
             BandObjectSite.OnFocusChangeIS(this, 1);
         }
 
-        protected override void OnLostFocus(EventArgs e)
+        protected override void OnLeave(EventArgs e)
         {
-            base.OnLostFocus(e);
+            base.OnLeave(e);
 
-            // If no child control is still focused, release the focus of the explorer bar
-            if (ActiveControl is null)
-            {
-                BandObjectSite.OnFocusChangeIS(this, 0);
-            }
+            // Focus has left the band and all its child controls, so release the focus of the explorer bar
+            BandObjectSite.OnFocusChangeIS(this, 0);
         }
 
         #region COM Registration
