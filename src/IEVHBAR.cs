@@ -426,8 +426,8 @@ namespace IEVHBAR
         {
             cmdBand.Visible = false;
             Application.EnableVisualStyles();
-            // dir always ends with a backslash. Later code joins file names straight onto it.
-            dir = GetSafeAppDataPath() + @"\IEVH\";
+            // dir always ends with the platform's separator. Later code joins file names straight onto it.
+            dir = Path.Combine(GetSafeAppDataPath(), "IEVH") + Path.DirectorySeparatorChar;
             if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
             genTodayList();
             updateVh();
@@ -527,10 +527,10 @@ namespace IEVHBAR
                     ih = (bmpNail.Height * w) / bmpNail.Width;
                 }
                 // The one background bitmap is redrawn for every file. Filling it first wipes the
-                // previous thumbnail out of the margins.
+                // previous thumbnail out of the margins. Each capture gets its own copy of it.
                 gBkg.FillRectangle(sb, 0, 0, w, h);
                 gBkg.DrawImage(bmpNail, (w - iw) / 2, (h - ih) / 2, iw, ih);
-                vhImgs.Images.Add(fnWithoutExt, bmpBkg);
+                vhImgs.Images.Add(fnWithoutExt, new Bitmap(bmpBkg));
             }
 
             // With no captures a placeholder item is shown. Its Tag is a URL, so Enter or
