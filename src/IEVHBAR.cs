@@ -346,11 +346,9 @@ namespace IEVHBAR
                     }
                     else
                     {
-                        //We did not find a control.  This means we've tabbed and already have focus.
-                        //It is our job to give the keystroke to the IE frame
-                        TranslateMessage(ref msg);
-                        DispatchMessage(ref msg);
-                        return 0;
+                        //We did not find a control.  This means we've tabbed past the last one.
+                        //S_FALSE gives the keystroke to the IE frame, which moves focus out of the band
+                        return 1; //S_FALSE
                     }
                 }
             }
@@ -484,6 +482,7 @@ namespace IEVHBAR
             Graphics gBkg = Graphics.FromImage(bmpBkg);
             SolidBrush sb = new SolidBrush(Color.AliceBlue);
             vhView.Items.Clear();
+            vhImgs.Images.Clear();
             foreach (var jp in jpgs)
             {
                 ListViewItem item = new ListViewItem();
@@ -530,8 +529,13 @@ namespace IEVHBAR
                 // previous thumbnail out of the margins. Each capture gets its own copy of it.
                 gBkg.FillRectangle(sb, 0, 0, w, h);
                 gBkg.DrawImage(bmpNail, (w - iw) / 2, (h - ih) / 2, iw, ih);
+                // Releases the capture's file, so Clear can delete it.
+                bmpNail.Dispose();
                 vhImgs.Images.Add(fnWithoutExt, new Bitmap(bmpBkg));
             }
+            sb.Dispose();
+            gBkg.Dispose();
+            bmpBkg.Dispose();
 
             // With no captures a placeholder item is shown. Its Tag is a URL, so Enter or
             // double-click still navigates.

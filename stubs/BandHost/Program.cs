@@ -41,15 +41,7 @@ namespace BandHost
             if (m.Msg != 0x100 || band.IsDisposed || band.HasFocusIO() != 0) // WM_KEYDOWN
                 return false;
             var msg = new MSG { hwnd = m.HWnd, message = (uint)m.Msg, wParam = m.WParam, lParam = m.LParam };
-            try
-            {
-                return band.TranslateAcceleratorIO(ref msg) == 0;
-            }
-            catch (Exception)
-            {
-                // Across COM a throw is a failing HRESULT, as user32's calls give under Mono: the key goes on.
-                return false;
-            }
+            return band.TranslateAcceleratorIO(ref msg) == 0;
         }
     }
 

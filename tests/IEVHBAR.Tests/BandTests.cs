@@ -178,6 +178,8 @@ namespace IEVHBAR.Tests
             var tab = new MSG { message = 0x100, wParam = (IntPtr)0x9 };
             Assert.Equal(0, band.TranslateAcceleratorIO(ref tab));
             Assert.True(Get<TextBox>("sFilter").Focused);
+            // Past the last control the key goes on to the browser frame.
+            Assert.Equal(1, band.TranslateAcceleratorIO(ref tab));
 
             other.Focus();
             Application.DoEvents();
