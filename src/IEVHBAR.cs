@@ -333,8 +333,8 @@ namespace IEVHBAR
             // the browser processes it.
             if (msg.message == 0x100) // WM_KEYDOWN
             {
-                if (msg.wParam == (IntPtr)0x9  || // VK_TAB
-                    msg.wParam == (IntPtr)0x75)   // VK_F6
+                if (msg.wParam == (IntPtr)Keys.Tab ||
+                    msg.wParam == (IntPtr)Keys.F6)
                 {
                     // Shift moves focus in the opposite direction
                     var forward = ModifierKeys != Keys.Shift;
@@ -560,8 +560,7 @@ namespace IEVHBAR
 
         private void vhView_KeyPress(object sender, KeyPressEventArgs e)
         {
-            // KeyChar 13 is Enter.
-            if (vhView.SelectedItems.Count > 0 && e.KeyChar == 13)
+            if (vhView.SelectedItems.Count > 0 && e.KeyChar == (char)Keys.Return)
                 goVhItem();
         }
 

@@ -175,7 +175,7 @@ namespace IEVHBAR.Tests
             Assert.True(View.Focused);
 
             Button(3).PerformClick();
-            var tab = new MSG { message = 0x100, wParam = (IntPtr)0x9 };
+            var tab = new MSG { message = 0x100, wParam = (IntPtr)Keys.Tab };
             Assert.Equal(0, band.TranslateAcceleratorIO(ref tab));
             Assert.True(Get<TextBox>("sFilter").Focused);
             // Past the last control the key goes on to the browser frame.
@@ -323,7 +323,7 @@ namespace IEVHBAR.Tests
         {
             Show();
             var key = new MSG { message = 0x100, wParam = (IntPtr)'A' };
-            var keyUp = new MSG { message = 0x101, wParam = (IntPtr)0x9 };
+            var keyUp = new MSG { message = 0x101, wParam = (IntPtr)Keys.Tab };
 
             Assert.Equal(1, band.TranslateAcceleratorIO(ref key));
             Assert.Equal(1, band.TranslateAcceleratorIO(ref keyUp));
