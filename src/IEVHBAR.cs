@@ -515,7 +515,7 @@ namespace IEVHBAR
                 // Fit the capture inside w x h and keep its aspect ratio. For example, 800x1200
                 // into 120x90: 0.667 < 1.333, so ih = 90 and iw = 800*90/1200 = 60. It is drawn at
                 // x = (120-60)/2 = 30.
-                if (((double)bmpNail.Width / (double)bmpNail.Height) < ((double)w / (double)h))
+                if (((double)bmpNail.Width / bmpNail.Height) < ((double)w / h))
                 {
                     ih = h;
                     iw = (bmpNail.Width * h) / bmpNail.Height;
