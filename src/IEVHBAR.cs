@@ -404,7 +404,7 @@ namespace IEVHBAR
             RegistryKey regCategories = regIEBar.CreateSubKey("Implemented Categories");
             regCategories.CreateSubKey("{00021493-0000-0000-C000-000000000046}");
 
-            RegistryKey regIEBarLM = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Explorer Bars\\" + strGUID);
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Explorer Bars\\" + strGUID);
         }
 
         [System.Runtime.InteropServices.ComUnregisterFunction]
