@@ -473,8 +473,8 @@ namespace IEVHBAR
         /// </summary>
         private void updateVh()
         {
-            const string pathSeps = @"-";
-            char[] sep = pathSeps.ToCharArray();
+            const string nameSeps = @"-";
+            char[] sep = nameSeps.ToCharArray();
             int w, h, iw, ih;
             w = vhImgs.ImageSize.Width;
             h = vhImgs.ImageSize.Height;
@@ -569,9 +569,9 @@ namespace IEVHBAR
             object url = vhView.SelectedItems[0].Tag;
             // Navigate2 takes its optional arguments as ref object. An empty string fills the
             // flags, target and post data slots.
-            object nullStr = "";
+            object emptyStr = "";
             object custHeader = "Referer:http://visualhistory-author.example";
-            Explorer.Navigate2(ref url, ref nullStr, ref nullStr, ref nullStr, ref custHeader);
+            Explorer.Navigate2(ref url, ref emptyStr, ref emptyStr, ref emptyStr, ref custHeader);
         }
 
         private void cmdBand_MouseLeave(object sender, EventArgs e)
