@@ -22,10 +22,6 @@ namespace IEVHBAR
 
         public event EventHandler ExplorerAttached;
 
-        [DllImport("user32.dll")]
-        public static extern int TranslateMessage(ref MSG lpMsg);
-        [DllImport("user32")]
-        private static extern bool DispatchMessage(ref MSG msg);
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern uint SHGetKnownFolderPath([In] ref Guid rfid, uint dwFlags,
                                       IntPtr hToken, out StringBuilder path);
